@@ -60,8 +60,8 @@ namespace ParseWrapper {
 
 			switch (current_state_)
 			{
-				// IDLE and ghost-pending both start at the ghost, so a retry deletes the ghost
-				// again before the challenge.
+				// IDLE and ghost-pending both start at the ghost; a retry after a finished ghost
+				// delete goes on at the challenge.
 				case State.IDLE:
 				case State.DELETING_GHOST_PENDING:
 					yield return coroutine_starter_.StartCoroutine(deleteGhostObject());
@@ -130,12 +130,13 @@ namespace ParseWrapper {
 				yield break;
 			}
 			
-			// A finished ghost delete leaves the state at ghost-pending and does not go on to the
-			// challenge. Another Execute call is needed for that step.
+			// A finished ghost delete moves the state on to the challenge, which the next Execute
+			// call deletes; a failed one leaves it at ghost-pending for a retry.
 			while(!t.IsCompleted)
 			{
 				yield return null;
 			}
+			if (!t.IsFaulted) current_state_ = State.DELETING_CHALLENGE_PENDING;
 		}
 		
 		IEnumerator deleteChallengeObject() {

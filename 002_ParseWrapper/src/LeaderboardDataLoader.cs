@@ -192,7 +192,7 @@ namespace ParseWrapper
             while (!result.IsCompleted)
                 yield return null;
 			
-			yield return coroutine_starter_.StartCoroutine(processDownloadData(result));
+			yield return coroutine_starter_.StartCoroutine(processDownloadData(result, skip_entries));
 		}
 		
         public IEnumerator ExecuteGetFriendScoresAsync(List<string> friends)
@@ -353,7 +353,7 @@ namespace ParseWrapper
             }
 		}
 		
-        private IEnumerator processDownloadData(Task<IEnumerable<ParseObject>> result)
+        private IEnumerator processDownloadData(Task<IEnumerable<ParseObject>> result, int skip_entries = 0)
         {
 			if (result.IsFaulted)
 			{
@@ -458,20 +458,21 @@ namespace ParseWrapper
 					highest_score_data.MetadataLink = metadata_link;
 
 				// A short page (fewer rows than max_entries_) with stored ranks gets sequential
-				// ranks. Rows ahead of the player get i+1 and rows after get i+2, leaving the
-				// player's slot free; with the player at position 3, other rows get 1, 2, 4, 5.
+				// ranks after the skipped rows. Rows ahead of the player get i+1 and rows after get
+				// i+2, leaving the player's slot free; with the player at position 3, other rows get
+				// 1, 2, 4, 5, and 41, 42, 44, 45 on a page skipped by 40.
 				if (max_entries_ > 0 && cur_rank < max_entries_) // possibly need to fake the rank
 				{
 					if (has_proper_rank)
 					{
 						if (user_score_ != null)
-							user_score_.Rank = local_user_rank;
+							user_score_.Rank = skip_entries + local_user_rank;
 						for (int i = 0; i < scores_.Count; i++)
 						{
 							if (i < local_user_rank-1 || local_user_rank < 0)
-								scores_[i].Rank = i+1;
+								scores_[i].Rank = skip_entries + i+1;
 							else
-								scores_[i].Rank = i+2;
+								scores_[i].Rank = skip_entries + i+2;
 						}
 					}
 				}
@@ -591,6 +592,9 @@ namespace ParseWrapper
 						summary_friends_data_[i][j].Rank = j+1+offset;
 					}
                 }
+				// A player behind every friend on the board takes the place after them.
+				if (summary_user_data_[i] != null && offset == 0)
+					summary_user_data_[i].Rank = summary_friends_data_[i].Count+1;
 			}
 			
             StaticDbg.__LOG("downloadFinished with results "+summary_friends_data_.Count+" "+summary_user_data_.Count);
