@@ -74,21 +74,20 @@ public class ChallengeTests
 		string player = Backend.LogInNewPlayer();
 		string challengee = Backend.NewId("challengee"), other = Backend.NewId("other");
 
-		ChallengeDataPusher without_ghost = newChallenge(player, challengee, null);
-		Assert.True(without_ghost.Canceled);
-		Backend.Run(without_ghost.ExecuteUpdateChallengeAsync());
-		Assert.True(without_ghost.Canceled);
-		Assert.Empty(download(challengee));
-
-		Backend.LogInNewPlayer();
 		ChallengeDataPusher overridden = newChallenge(player, challengee, GHOST);
 		overridden.OverrideChallengee(other);
 		upload(overridden);
 		upload(newChallenge(player, challengee, GHOST));
 		Assert.Single(download(other));
 		Assert.Single(download(challengee));
-		ParseUser stored = Backend.Wait(ParseUser.Query.WhereEqualTo("username", ParseUser.CurrentUser.Get<string>("username")).FindAsync()).Single();
+		ParseUser stored = Backend.Wait(ParseUser.Query.WhereEqualTo("username", player).FindAsync()).Single();
 		Assert.Equal(2, stored.Get<int>("createdChallenges"));
+
+		string no_ghost_challengee = Backend.NewId("challengee");
+		ChallengeDataPusher without_ghost = newChallenge(player, no_ghost_challengee, null);
+		Backend.Run(without_ghost.ExecuteUpdateChallengeAsync());
+		Assert.True(without_ghost.Canceled);
+		Assert.Empty(download(no_ghost_challengee));
 	}
 
 	[Fact]
