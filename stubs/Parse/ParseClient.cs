@@ -80,8 +80,8 @@ namespace Parse
 		}
 
 		/// <summary>
-		/// Whole numbers come back as long, pointers and included objects as ParseObjects, Bytes
-		/// as byte[] and Dates as UTC DateTimes.
+		/// Whole numbers come back as long, pointers and included objects as ParseObjects and Bytes
+		/// as byte[].
 		/// </summary>
 		internal static object Decode(JsonElement json) {
 			switch (json.ValueKind) {
@@ -99,8 +99,6 @@ namespace Parse
 					switch (type) {
 						case "Bytes":
 							return Convert.FromBase64String(json.GetProperty("base64").GetString());
-						case "Date":
-							return DecodeDate(json.GetProperty("iso"));
 						case "Pointer":
 						case "Object":
 							return ParseObject.FromJson(json.GetProperty("className").GetString(), json, type == "Object");

@@ -1,7 +1,7 @@
 // A plain stand-in of the Unity engine, not the engine: only the members this library calls.
 // Debug.Log writes to standard output; MonoBehaviour.StartCoroutine runs a routine to its end
 // before returning, as the engine's frames would run it: `yield return null` waits one frame
-// (a short sleep here), and a yielded routine or Coroutine has ended before the caller resumes.
+// (a short sleep here), and a yielded Coroutine has ended before the caller resumes.
 using System;
 using System.Collections;
 using System.Threading;
@@ -25,10 +25,7 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine) {
 			while (routine.MoveNext()) {
-				if (routine.Current is IEnumerator nested) {
-					StartCoroutine(nested);
-				}
-				else if (routine.Current == null) {
+				if (routine.Current == null) {
 					Thread.Sleep(FRAME_MS_);
 				}
 			}
