@@ -13,15 +13,6 @@ using System.Threading.Tasks;
 
 namespace Parse
 {
-	public class ParseException : Exception
-	{
-		public int Code { get; }
-
-		public ParseException(int code, string message) : base(message) {
-			Code = code;
-		}
-	}
-
 	public static class ParseClient
 	{
 		private static HttpClient http_;
@@ -37,8 +28,8 @@ namespace Parse
 		}
 
 		/// <summary>
-		/// Sends one request as the logged-in player. A Parse error reply throws ParseException,
-		/// so the caller's task ends faulted.
+		/// Sends one request as the logged-in player. A Parse error reply throws, so the
+		/// caller's task ends faulted.
 		/// </summary>
 		internal static async Task<JsonElement> RequestAsync(HttpMethod method, string path, object body = null) {
 			var request = new HttpRequestMessage(method, path);
@@ -52,8 +43,8 @@ namespace Parse
 			using HttpResponseMessage response = await http_.SendAsync(request);
 			JsonElement json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 			if (!response.IsSuccessStatusCode) {
-				throw new ParseException(json.TryGetProperty("code", out JsonElement code) ? code.GetInt32() : (int)response.StatusCode,
-					json.TryGetProperty("error", out JsonElement error) ? error.GetString() : response.ReasonPhrase);
+				throw new Exception("Parse error " + (json.TryGetProperty("code", out JsonElement code) ? code.GetInt32() : (int)response.StatusCode)
+					+ ": " + (json.TryGetProperty("error", out JsonElement error) ? error.GetString() : response.ReasonPhrase));
 			}
 			return json;
 		}

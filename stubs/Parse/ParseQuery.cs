@@ -83,10 +83,7 @@ namespace Parse
 		}
 
 		private ParseQuery<T> where(string key, string condition, object value) {
-			if (!(where_.TryGetValue(key, out object conditions) && conditions is Dictionary<string, object>)) {
-				where_[key] = conditions = new Dictionary<string, object>();
-			}
-			((Dictionary<string, object>)conditions)[condition] = ParseClient.Encode(value);
+			where_[key] = new Dictionary<string, object> { { condition, ParseClient.Encode(value) } };
 			return this;
 		}
 
