@@ -60,7 +60,7 @@ namespace ParseWrapper {
 
 			switch (current_state_)
 			{
-				// IDLE and ghost-pending both start at the ghost; a retry after a finished ghost
+				// IDLE and ghost-pending both start at the ghost; a retry after a failed challenge
 				// delete goes on at the challenge.
 				case State.IDLE:
 				case State.DELETING_GHOST_PENDING:
@@ -130,13 +130,13 @@ namespace ParseWrapper {
 				yield break;
 			}
 			
-			// A finished ghost delete moves the state on to the challenge, which the next Execute
-			// call deletes; a failed one leaves it at ghost-pending for a retry.
+			// A ghost delete that did not fault goes straight on to the challenge; a failed one
+			// leaves it at ghost-pending for a retry.
 			while(!t.IsCompleted)
 			{
 				yield return null;
 			}
-			if (!t.IsFaulted) current_state_ = State.DELETING_CHALLENGE_PENDING;
+			if (!t.IsFaulted) yield return coroutine_starter_.StartCoroutine(deleteChallengeObject());
 		}
 		
 		IEnumerator deleteChallengeObject() {
@@ -157,8 +157,24 @@ namespace ParseWrapper {
 				yield return null;
 			}
 			
-			// The task's fault state is not read, so a failed delete still counts as a success.
-			finish(true);
+			// On a fault the state stays challenge-pending while retries remain; once the limit is
+			// reached, the deletion is cancelled.
+			if (t.IsFaulted)
+			{
+				if (t.Exception != null && CanRetry())
+				{
+					StaticDbg.__LOG("Challenge did not delete. Ex: " + t.Exception.ToString());
+				}
+				else
+				{
+					StaticDbg.__LOG("Aborting deletion. Times tried = " + max_retries_);
+					CancelDeletion();
+				}
+			}
+			else
+			{
+				finish(true);
+			}
 		}
 
 		IEnumerator hideChallengeObject(string hide_for) {

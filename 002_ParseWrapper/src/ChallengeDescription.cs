@@ -42,12 +42,11 @@ namespace ParseWrapper {
 				// Uses whole days only. For example, 47 hours since the last update gives 1.
 				if (obj_ != null && obj_.UpdatedAt != null)
 				{
-					// Local time is compared with the server's UpdatedAt, so the result depends on
-					// how that value's kind is handled; a future timestamp gives 0 or a negative
-					// number.
-					System.DateTime now = System.DateTime.Now;
+					// Both sides are compared in UTC, so the player's time zone does not matter; a
+					// future timestamp gives 0 or a negative number.
+					System.DateTime now = System.DateTime.UtcNow;
 
-					System.TimeSpan diff = now.Subtract(obj_.UpdatedAt.Value);
+					System.TimeSpan diff = now.Subtract(obj_.UpdatedAt.Value.ToUniversalTime());
 
 					return (int)diff.TotalDays;
 				}

@@ -191,9 +191,8 @@ namespace ParseWrapper {
 				yield return null;
 			}
 
-			// This is set even when the query failed. A retry will then skip the query, unless
-			// cancellation has already stopped everything.
-			open_challenges_done_ = true;
+			// Set only when the query did not fault, so a retry runs a failed query again.
+			if (!t.IsFaulted) open_challenges_done_ = true;
 
 			challengeDownloadFinished(t);
 
@@ -225,7 +224,7 @@ namespace ParseWrapper {
 				yield return null;
 			}
 
-			pending_challenges_done_ = true;
+			if (!t.IsFaulted) pending_challenges_done_ = true;
 			
 			challengeDownloadFinished(t);
 		}

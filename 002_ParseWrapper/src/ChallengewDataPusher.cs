@@ -158,6 +158,7 @@ namespace ParseWrapper
 
             // Only a brand new record bumps the user's createdChallenges counter, so retries and
             // win/loss reports on an existing record don't count twice.
+            bool new_record = (challenge_desc_.challenge_obj_ == null);
             if (challenge_desc_.challenge_obj_ == null)
             {
                 StaticDbg.__LOG("challenge_desc_.challenge_obj_ == null");
@@ -166,22 +167,6 @@ namespace ParseWrapper
                 challenge_desc_.challenge_obj_["active"] = true;
                 challenge_desc_.challenge_obj_["wins"] = 0;
                 challenge_desc_.challenge_obj_["losses"] = 0;            
-            
-                ParseUser user = ParseUser.CurrentUser;
-                if (user != null)
-                {
-                    if (!user.ContainsKey("createdChallenges"))
-                    { 
-                        user["createdChallenges"] = 1;
-                    }
-                    else
-                    { 
-                        user["createdChallenges"] = user.Get<int>("createdChallenges")+1;
-                    }
-                    // The user is saved in the same batch as the challenge, so the counter goes up
-                    // together with the new record.
-                    objs_to_update_.Add(user);
-                }                
             }
   
 		    ParseObject challenge_obj = challenge_desc_.challenge_obj_;
@@ -248,13 +233,29 @@ namespace ParseWrapper
             }
             else
             {
-                // Unknown report types end here too, leaving objs_to_update_ empty apart from a
-                // possible user entry.
+                // Unknown report types end here too, leaving objs_to_update_ empty.
                 StaticDbg.__LOG("ChallengeDataPusher - CancelUpload");
                 CancelUpload();
                 return;
             }
 
+            // The counter goes up only here, once the report is known to be valid, so a cancelled
+            // one leaves it as it was.
+            ParseUser user = ParseUser.CurrentUser;
+            if (new_record && user != null)
+            {
+                if (!user.ContainsKey("createdChallenges"))
+                { 
+                    user["createdChallenges"] = 1;
+                }
+                else
+                { 
+                    user["createdChallenges"] = user.Get<int>("createdChallenges")+1;
+                }
+                // The user is saved in the same batch as the challenge, so the counter goes up
+                // together with the new record.
+                objs_to_update_.Add(user);
+            }
             objs_to_update_.Add(challenge_desc_.challenge_obj_);
             if (challenge_desc_.metadata_obj_ != null)            
                 objs_to_update_.Add(challenge_desc_.metadata_obj_);

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Parse;
@@ -74,6 +75,11 @@ public class ChallengeTests
 		string player = Backend.LogInNewPlayer();
 		string challengee = Backend.NewId("challengee"), other = Backend.NewId("other");
 
+		ChallengeDataPusher without_ghost = newChallenge(player, challengee, null);
+		Backend.Run(without_ghost.ExecuteUpdateChallengeAsync());
+		Assert.True(without_ghost.Canceled);
+		Assert.Empty(download(challengee));
+
 		ChallengeDataPusher overridden = newChallenge(player, challengee, GHOST);
 		overridden.OverrideChallengee(other);
 		upload(overridden);
@@ -82,12 +88,6 @@ public class ChallengeTests
 		Assert.Single(download(challengee));
 		ParseUser stored = Backend.Wait(ParseUser.Query.WhereEqualTo("username", player).FindAsync()).Single();
 		Assert.Equal(2, stored.Get<int>("createdChallenges"));
-
-		string no_ghost_challengee = Backend.NewId("challengee");
-		ChallengeDataPusher without_ghost = newChallenge(player, no_ghost_challengee, null);
-		Backend.Run(without_ghost.ExecuteUpdateChallengeAsync());
-		Assert.True(without_ghost.Canceled);
-		Assert.Empty(download(no_ghost_challengee));
 	}
 
 	[Fact]
@@ -156,19 +156,43 @@ public class ChallengeTests
 		ParseObject ghost = challenge.Get<ParseObject>("Ghost");
 
 		var deletion = new ChallengeDataDeletion(challenge) { coroutine_starter_ = Backend.host_ };
-		do {
-			Backend.Run(deletion.ExecuteDeleteChallengeAsync());
-		} while (!deletion.Finished && deletion.CanRetry());
+		Backend.Run(deletion.ExecuteDeleteChallengeAsync());
 		Assert.True(deletion.Succeeded);
 		Assert.True(isGone(challenge));
 		Assert.True(isGone(ghost));
+	}
 
+	[Fact]
+	public void ARetryRunsTheFailedRequestAgain() {
+		string player = Backend.NewId("player"), rival = Backend.NewId("rival");
+		upload(newChallenge(player, rival, GHOST));
+		upload(newChallenge(rival, player, GHOST));
 		var without_ghost = new ParseObject("Challenges");
-		without_ghost["createdBy"] = challenger;
+		without_ghost["createdBy"] = player;
 		without_ghost.SaveAsync().Wait();
-		var one_call = new ChallengeDataDeletion(without_ghost) { coroutine_starter_ = Backend.host_ };
-		Backend.Run(one_call.ExecuteDeleteChallengeAsync());
-		Assert.True(one_call.Succeeded);
+		var deletion = new ChallengeDataDeletion(without_ghost) { coroutine_starter_ = Backend.host_ };
+		var loader = new ChallengeDataLoader(new ChallengeDownloadDescription(player)) { coroutine_starter_ = Backend.host_ };
+
+		// The first attempts go to a port where nothing listens.
+		string server_url = Environment.GetEnvironmentVariable("PARSE_SERVER_URL");
+		try {
+			Environment.SetEnvironmentVariable("PARSE_SERVER_URL", "http://127.0.0.1:1/parse");
+			ParseClient.Initialize();
+			Backend.Run(deletion.ExecuteDeleteChallengeAsync());
+			Backend.Run(loader.ExecuteDownloadChallengesAsync());
+		} finally {
+			Environment.SetEnvironmentVariable("PARSE_SERVER_URL", server_url);
+			ParseClient.Initialize();
+		}
+		Assert.False(deletion.Succeeded);
+		Assert.True(deletion.CanRetry());
+		Assert.True(loader.CanRetry());
+
+		Backend.Run(deletion.ExecuteDeleteChallengeAsync());
+		Backend.Run(loader.ExecuteDownloadChallengesAsync());
+		Assert.True(deletion.Succeeded);
 		Assert.True(isGone(without_ghost));
+		Assert.True(loader.Succeeded);
+		Assert.Equal(2, loader.challenges_.Count);
 	}
 }
