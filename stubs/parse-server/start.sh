@@ -13,7 +13,12 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
 fi
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep -q "^$version main " || pg_createcluster "$version" main >/dev/null
-pg_ctlcluster "$version" main status >/dev/null 2>&1 || pg_ctlcluster "$version" main start
+# A server killed a moment ago can still be an unreaped process that holds its pid file: wait until
+# PostgreSQL answers, starting it once that pid is gone.
+for _ in $(seq 30); do
+	pg_isready -q && break
+	pg_ctlcluster "$version" main start || sleep 1
+done
 
 # The role and the database are both named "parse", as config.json's databaseURI says.
 runuser -u postgres -- psql -qtA -v ON_ERROR_STOP=1 -v name=parse <<'SQL'
