@@ -103,7 +103,7 @@ namespace ParseWrapper {
 		{
 			// With max_retries_ = 2, a second attempt is allowed after the first (times_tried_ 1 <
 			// 2), but not a third.
-			return HasStarted && !Finished && times_tried_ < max_retries_;
+			return HasStarted && !Finished && !Canceled && times_tried_ < max_retries_;
 		}
 
 		IEnumerator deleteGhostObject() {
@@ -131,12 +131,13 @@ namespace ParseWrapper {
 			}
 			
 			// A ghost delete that did not fault goes straight on to the challenge; a failed one
-			// leaves it at ghost-pending for a retry.
+			// leaves it at ghost-pending for a retry, and cancels once no retry is left.
 			while(!t.IsCompleted)
 			{
 				yield return null;
 			}
 			if (!t.IsFaulted) yield return coroutine_starter_.StartCoroutine(deleteChallengeObject());
+			else if (!CanRetry()) CancelDeletion();
 		}
 		
 		IEnumerator deleteChallengeObject() {
@@ -218,7 +219,11 @@ namespace ParseWrapper {
 				yield return null;
 			}
 			
-			finish(true);
+			// A failed save stays challenge-pending while retries remain and cancels after that.
+			if (!t.IsFaulted)
+				finish(true);
+			else if (!CanRetry())
+				CancelDeletion();
 		}
 		
 		void finish(bool success)

@@ -162,7 +162,7 @@ namespace ParseWrapper {
 		
 		public bool CanRetry()
 		{
-			return HasStarted && !Finished && times_tried_ < download_desc_.max_retries_;
+			return HasStarted && !Finished && !Canceled && times_tried_ < download_desc_.max_retries_;
 		}
 		
 		/// <summary>

@@ -302,7 +302,7 @@ namespace ParseWrapper
 
         public bool CanRetry()
         {
-            return (this.HasStarted && !this.Finished
+            return (this.HasStarted && !this.Finished && !this.Canceled
                 && times_tried_ < challenge_desc_.max_retries_);
         }
 

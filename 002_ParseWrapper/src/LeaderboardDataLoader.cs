@@ -465,7 +465,7 @@ namespace ParseWrapper
 				{
 					if (has_proper_rank)
 					{
-						if (user_score_ != null)
+						if (user_score_ != null && local_user_rank > 0)
 							user_score_.Rank = skip_entries + local_user_rank;
 						for (int i = 0; i < scores_.Count; i++)
 						{
@@ -485,12 +485,13 @@ namespace ParseWrapper
 				StaticDbg.__LOG("found user score "+user_score_.Username+" with score "+user_score_.Score+" and rank "+user_score_.Rank);
 				
 			// Replay data is fetched before SUCCEEDED is set, so a polling caller sees the buffer
-			// once it sees success. If that fetch cancels, the next line still sets SUCCEEDED.
+			// once it sees success. A download cancelled by that fetch or by the caller stays
+			// cancelled.
 			if (metadata_link != "")
 			{
                 yield return coroutine_starter_.StartCoroutine(fetchMetadata(metadata_link));
 			}
-            status_ = Status.SUCCEEDED;
+            if (!Canceled) status_ = Status.SUCCEEDED;
 		}
 
         private IEnumerator processSummaryData(Task<IEnumerable<ParseObject>> result)
@@ -599,7 +600,7 @@ namespace ParseWrapper
 			
             StaticDbg.__LOG("downloadFinished with results "+summary_friends_data_.Count+" "+summary_user_data_.Count);
 			
-			status_ = Status.SUCCEEDED;
+			if (!Canceled) status_ = Status.SUCCEEDED;
 		}
         
         private IEnumerator fetchMetadata(string metadata_link)
@@ -684,7 +685,7 @@ namespace ParseWrapper
 			}
 
             user_score_.Rank = result.Result;
-            status_ = Status.SUCCEEDED;
+            if (!Canceled) status_ = Status.SUCCEEDED;
             StaticDbg.__LOG("found rank "+user_score_.Rank+" and score "+user_score_.Score);
 		}
 		
@@ -756,7 +757,7 @@ namespace ParseWrapper
                         user_rank = 100;
                     user_score_.Rank = user_rank + users_passed_me + users_before_me;
                 }
-				status_ = Status.SUCCEEDED;
+				if (!Canceled) status_ = Status.SUCCEEDED;
 				StaticDbg.__LOG("found rank "+user_score_.Rank+" and score "+user_score_.Score);
 			}
 			catch (System.Exception ex)

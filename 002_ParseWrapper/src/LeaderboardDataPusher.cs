@@ -320,6 +320,7 @@ namespace ParseWrapper
                 current_state_ < State.USERSCORE_PENDING)
             {
                 yield return coroutine_starter_.StartCoroutine(RequestUserRank());
+                if (current_state_ == State.CANCELLED) yield break;
             }
 
             StaticDbg.__LOG("startUpload " + upload_data_.lb_name_);
@@ -422,8 +423,8 @@ namespace ParseWrapper
                 current_state_ = State.USERSCORE_PENDING;
 
                 ParseQuery<ParseObject> query = null;
-                // Counts every row whose score is at least as good as this one, so the player's
-                // own new score is included.
+                // Selects every row whose score is at least as good as this one; the player's new
+                // score is not saved yet, so it is not among them.
                 if (upload_data_.sort_lowest_best_)
                 {
                     query = ParseObject.GetQuery(upload_data_.lb_name_).WhereLessThanOrEqualTo(upload_data_.upload_prefix_ + "Score", upload_data_.score_);
@@ -625,9 +626,9 @@ namespace ParseWrapper
                 {
                     userscore_ = check_userScore;
                 }
-                // The count includes the player's own row and any ties, so it serves directly as
-                // the 1-based rank.
-                userrank_ = result.Result;
+                // The count holds the rows at least as good, ties included, but not the player's
+                // own new score, so the 1-based rank is one more.
+                userrank_ = result.Result + 1;
                 StaticDbg.__LOG("found rank " + userrank_ + " and score " + userscore_);
             }
         }

@@ -78,6 +78,7 @@ public class ChallengeTests
 		ChallengeDataPusher without_ghost = newChallenge(player, challengee, null);
 		Backend.Run(without_ghost.ExecuteUpdateChallengeAsync());
 		Assert.True(without_ghost.Canceled);
+		Assert.False(without_ghost.CanRetry());
 		Assert.Empty(download(challengee));
 
 		ChallengeDataPusher overridden = newChallenge(player, challengee, GHOST);
@@ -118,6 +119,7 @@ public class ChallengeTests
 		var no_challenge = new ChallengeDataLoader(new ChallengeDownloadDescription(challengee)) { coroutine_starter_ = Backend.host_ };
 		Backend.Run(no_challenge.ExecuteDownloadChallengeMetadataAsync(new ChallengeUploadDescription(false)));
 		Assert.True(no_challenge.Canceled);
+		Assert.False(no_challenge.CanRetry());
 	}
 
 	[Fact]
@@ -171,6 +173,8 @@ public class ChallengeTests
 		without_ghost["createdBy"] = player;
 		without_ghost.SaveAsync().Wait();
 		var deletion = new ChallengeDataDeletion(without_ghost) { coroutine_starter_ = Backend.host_ };
+		ChallengeDescription shown = download(player).First();
+		var hiding = new ChallengeDataDeletion(shown.FullObject) { coroutine_starter_ = Backend.host_ };
 		var loader = new ChallengeDataLoader(new ChallengeDownloadDescription(player)) { coroutine_starter_ = Backend.host_ };
 
 		// The first attempts go to a port where nothing listens.
@@ -179,18 +183,24 @@ public class ChallengeTests
 			Environment.SetEnvironmentVariable("PARSE_SERVER_URL", "http://127.0.0.1:1/parse");
 			ParseClient.Initialize();
 			Backend.Run(deletion.ExecuteDeleteChallengeAsync());
+			Backend.Run(hiding.ExecuteHideChallengeAsync(player));
 			Backend.Run(loader.ExecuteDownloadChallengesAsync());
 		} finally {
 			Environment.SetEnvironmentVariable("PARSE_SERVER_URL", server_url);
 			ParseClient.Initialize();
 		}
 		Assert.False(deletion.Succeeded);
+		Assert.False(hiding.Succeeded);
 		Assert.True(deletion.CanRetry());
+		Assert.True(hiding.CanRetry());
 		Assert.True(loader.CanRetry());
 
 		Backend.Run(deletion.ExecuteDeleteChallengeAsync());
+		Backend.Run(hiding.ExecuteHideChallengeAsync(player));
 		Backend.Run(loader.ExecuteDownloadChallengesAsync());
 		Assert.True(deletion.Succeeded);
+		Assert.True(hiding.Succeeded);
+		Assert.False(download(player).Single(c => c.ChallengeID == shown.ChallengeID).IsVisible);
 		Assert.True(isGone(without_ghost));
 		Assert.True(loader.Succeeded);
 		Assert.Equal(2, loader.challenges_.Count);

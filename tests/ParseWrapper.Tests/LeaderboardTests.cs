@@ -107,8 +107,10 @@ public class LeaderboardTests : IClassFixture<GlobalBoard>
 		Assert.Equal(new byte[] { 21 }, page.Scores.Last().MetadataBuffer);
 
 		LeaderboardDataLoader last_page = loader();
+		Backend.Run(last_page.ExecuteGetUserScoreAsync());
 		Backend.Run(last_page.ExecuteGetGlobalScoresAsync(20));
 		Assert.Equal(new[] { 21, 22, 23 }, last_page.Scores.Select(s => s.Rank));
+		Assert.Equal(5, last_page.UserScore.Rank);
 
 		var highest_best = new LeaderboardDataLoader.DownloadDescription(1, board_.board_, "", board_.player_) { sort_lowest_best_ = false };
 		LeaderboardDataLoader descending = loader(highest_best);
