@@ -184,12 +184,12 @@ namespace ParseWrapper
             // True when the creator is the challengee side. A win then adds to "wins" and a loss
             // to "losses"; otherwise the counts are swapped, because each field is kept from the
             // creator's point of view.
-            bool reporter_is_challengee = (createdBy == challenge_desc_.challengee_);
+            bool creator_is_challengee = (createdBy == challenge_desc_.challengee_);
 
             if (report_type_ == ReportType.REPORT_WIN)
             {
                 StaticDbg.__LOG("report_type_ == ReportType.REPORT_WIN");
-                if (reporter_is_challengee)
+                if (creator_is_challengee)
                 {
                     challenge_obj["wins"] = (challenge_obj.ContainsKey("wins")? (challenge_obj.Get<int>("wins")+1): 1);
                 }
@@ -202,7 +202,7 @@ namespace ParseWrapper
             else if (report_type_ == ReportType.REPORT_LOSS)
             {
                 StaticDbg.__LOG("report_type_ == ReportType.REPORT_LOSS");
-                if (reporter_is_challengee)
+                if (creator_is_challengee)
                 {
                     challenge_obj["losses"] = (challenge_obj.ContainsKey("losses") ? (challenge_obj.Get<int>("losses")+1) : 1);
                 }

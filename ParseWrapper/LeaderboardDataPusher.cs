@@ -528,12 +528,12 @@ namespace ParseWrapper
 
                     var i_time = i.UpdatedAt != null ? i.UpdatedAt.Value.ToUniversalTime() : now;
                     var entrydt = now.Subtract(i_time);
-                    var entryms = entrydt.TotalMinutes;
+                    var entry_minutes = entrydt.TotalMinutes;
                     // This tracks the most recently updated entry: its stored rank and its 0-based
                     // position in the list.
-                    if (min_time_from_more_recent_entry == 0.0 || entryms < min_time_from_more_recent_entry)
+                    if (min_time_from_more_recent_entry == 0.0 || entry_minutes < min_time_from_more_recent_entry)
                     {
-                        min_time_from_more_recent_entry = entryms;
+                        min_time_from_more_recent_entry = entry_minutes;
                         num_faster_dupe_scores = i.Get<int>("rank");
                         num_more_recent_dupe_scores = num_entries - 1;
                     }
@@ -647,8 +647,8 @@ namespace ParseWrapper
             if (success_ && objs_to_update_.Count > 0 && objs_to_update_[0] != null)
             {
                 var id = objs_to_update_[0].ObjectId;
-                var id21 = (objs_to_update_.Count > 1 && objs_to_update_[1] != null) ? objs_to_update_[1].ObjectId : "";
-                StaticDbg.__LOG("Saved object ids " + id + " " + id21);
+                var metadata_id = (objs_to_update_.Count > 1 && objs_to_update_[1] != null) ? objs_to_update_[1].ObjectId : "";
+                StaticDbg.__LOG("Saved object ids " + id + " " + metadata_id);
             }
         }
     }

@@ -50,14 +50,14 @@ public class ParseUserWrapper
 			else {
 				var result = task.Result;
 				if(result != null) {
-					object foo = null;
+					object code = null;
 					try {
-						if(result.ContainsKey("success") || (result.TryGetValue("code", out foo) && foo != null && (long)foo == USERNAME_TAKEN_CODE)) {
+						if(result.ContainsKey("success") || (result.TryGetValue("code", out code) && code != null && (long)code == USERNAME_TAKEN_CODE)) {
 							yield break;
 						}
-						else if(foo != null) {
+						else if(code != null) {
 							signup_success_ = false;
-							StaticDbg.__LOG("Failed to sign up to Parse. Code " +foo);
+							StaticDbg.__LOG("Failed to sign up to Parse. Code " +code);
 						}
 					}
 					catch(System.Exception e) {
@@ -127,10 +127,10 @@ public class ParseUserWrapper
 					}
 					else if(result.ContainsKey("code")) {
 						StaticDbg.__LOG("saveParseUserViaCloud failed with error code");
-						object foo;
-						if(result.TryGetValue("code", out foo)) StaticDbg.__LOG("error code " +(long)foo);
-						object foo2;
-						if(result.TryGetValue("message", out foo2)) StaticDbg.__LOG("error message " +foo2);
+						object code;
+						if(result.TryGetValue("code", out code)) StaticDbg.__LOG("error code " +(long)code);
+						object message;
+						if(result.TryGetValue("message", out message)) StaticDbg.__LOG("error message " +message);
 					}
 					else {
 						StaticDbg.__LOG("saveParseUserViaCloud failed without error code");
