@@ -518,10 +518,9 @@ namespace ParseWrapper
                     curr_obj_time = user_obj_.UpdatedAt.Value;
                     curr_obj_time = curr_obj_time.ToUniversalTime();
                 }
-                foreach (var o in result.Result)
+                foreach (var i in result.Result)
                 {
                     ++num_entries;
-                    var i = o;
                     // Entries without rank or userID, and the player's own entries, still add to
                     // num_entries but to nothing else.
                     if (!i.ContainsKey("rank") || !i.ContainsKey("userID") || upload_data_.userid_ == i.Get<string>("userID")) continue;

@@ -77,8 +77,7 @@ namespace ParseWrapper
 
             // If there are three characters or fewer after the space, only the part before the
             // space is kept, e.g. "Al Bo" becomes "Al".
-            string user_name = (name.Length > pos + 3) ? name.Substring(0, pos + 2) + "." : name.Substring(0, pos);
-            return user_name;
+            return (name.Length > pos + 3) ? name.Substring(0, pos + 2) + "." : name.Substring(0, pos);
         }
 	}
 }
