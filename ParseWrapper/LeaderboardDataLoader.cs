@@ -334,8 +334,7 @@ namespace ParseWrapper
                 }
 
                 // The rank estimate reads at most 100 rows at or better than the player's score.
-                // userRankLoadFinished compares against 100 too, so both numbers must change
-                // together.
+                // userRankLoadFinished compares against the same max_entries_.
                 max_entries_ = 100;
                 query = query.Limit(max_entries_);
                 Task<IEnumerable<ParseObject>> result = query.FindAsync();
@@ -746,15 +745,15 @@ namespace ParseWrapper
                 // Fewer than 100 rows means the whole better-or-equal set came back. The rank is
                 // the row count minus ties stored after the player; for example, 12 rows with 2
                 // later ties gives rank 10.
-                if (my_cur_rank < 100)
+                if (my_cur_rank < max_entries_)
                     user_score_.Rank = my_cur_rank-users_after_me;
                 else
                 {
                     // With a full page, the rank is built from the stored rank of the most
                     // recently updated other row, raised to at least 100. The rows before that one
                     // and the earlier-stored ties are added to it.
-                    if (user_rank < 100)
-                        user_rank = 100;
+                    if (user_rank < max_entries_)
+                        user_rank = max_entries_;
                     user_score_.Rank = user_rank + users_passed_me + users_before_me;
                 }
 				if (!Canceled) status_ = Status.SUCCEEDED;

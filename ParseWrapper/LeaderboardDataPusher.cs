@@ -569,8 +569,8 @@ namespace ParseWrapper
                     // If this player posts multiple entries we then have a chance that a more recent dupe score entry
                     // might not have been counted, since we have no idea about the distance in time between entries/
                     // We'll do our best to estimate something plausible.
-                    if (num_faster_dupe_scores < 100)
-                        num_faster_dupe_scores = 100;
+                    if (num_faster_dupe_scores < max_entries_)
+                        num_faster_dupe_scores = max_entries_;
                     // For example, a most recent entry with stored rank 80 at position 12, plus 3
                     // older ties, gives max(80, 100) + 12 + 3 = 115.
                     userrank_ = num_faster_dupe_scores + num_more_recent_dupe_scores + num_same_older;
